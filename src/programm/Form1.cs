@@ -183,7 +183,7 @@ namespace programm {
 
         private void SetInterface(EnumDeviceType deviceType) {
             List<MetroTabPage> Pages = new List<MetroTabPage> { tpCurrentDataDO, tpCurrentDataSMR, tpSettingsDeviceDO, tpCurrentDataDOPRO, tpSettingsDeviceDOPRO };
-            foreach (TabPage tabPage in metroTabControl1.TabPages) {
+            foreach (TabPage tabPage in metroTabControl1.TabPages.Cast<TabPage>().ToList()) {
                 // Untagged pages stay in place, so the pages added below come after them.
                 if (tabPage.Tag != null)
                     if (metroTabControl1.InvokeRequired) {
@@ -263,10 +263,8 @@ namespace programm {
                 // count leaves the old list.
                 if (cbPort.Items.Count != ports.Count()) {
                     cbPort.DataSource = ports;
-                    if (cbPort.Text != string.Empty) {
-                        // This runs after the DataSource change, so it overrides any port the
-                        // selection handler just wrote, and the user must pick the port again
-                        // before connecting.
+                    if (cbPort.Text == string.Empty) {
+                        // A rebuilt list that shows no port leaves none to connect to.
                         connectParam.Port = string.Empty;
                     }
                 }
@@ -386,18 +384,26 @@ namespace programm {
         }
 
         private void btnLoadFromFile_Click(object sender, EventArgs e) {
-
+            if (openFileDialog1.ShowDialog() == DialogResult.OK) {
+                mListView.Items.Clear();
+                foreach (string number in System.IO.File.ReadAllLines(openFileDialog1.FileName))
+                    mListView.Items.Add(number);
+            }
         }
 
         private void btnSaveToFile_Click(object sender, EventArgs e) {
-
+            if (saveFileDialog1.ShowDialog() == DialogResult.OK)
+                System.IO.File.WriteAllLines(saveFileDialog1.FileName, mListView.Items.Cast<ListViewItem>().Select(x => x.Text));
         }
 
         private void btnDeleteFromList_Click(object sender, EventArgs e) {
+            foreach (ListViewItem item in mListView.SelectedItems.Cast<ListViewItem>().ToList())
+                mListView.Items.Remove(item);
         }
 
         private void btnAddToList_Click(object sender, EventArgs e) {
-
+            if (metroTextBox2.Text != string.Empty)
+                mListView.Items.Add(metroTextBox2.Text);
         }
 
         private void MetroTextBox2_KeyPress(object sender, KeyPressEventArgs e) {
@@ -456,6 +462,7 @@ namespace programm {
         }
 
         private void cbUnitIdentifier_Leave(object sender, EventArgs e) {
+            Settings.Default.UnitIdentifier = connectParam.DevAddr;
         }
 
         // Событие ValueChanged должно вызываться при любом изменении уже введённого значения
@@ -488,10 +495,9 @@ namespace programm {
         }
 
         private void cbUnitIdentifier_TextChanged(object sender, EventArgs e) {
-            if (cbUnitIdentifier.Text != string.Empty && needChange) {
+            if (cbUnitIdentifier.Text != string.Empty) {
                 // Modbus serial addresses run from 0 (broadcast) to 247. Setting the text to "0"
-                // fires this handler again and stores 0 as the address. The check runs only once
-                // needChange is true.
+                // fires this handler again and stores 0 as the address.
                 if (int.Parse(cbUnitIdentifier.Text) > 247) {
                     MessageBox.Show("Допустимое значение от 0 до 247", "Неверное значение");
                     cbUnitIdentifier.Text = "0";

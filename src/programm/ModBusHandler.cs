@@ -49,20 +49,25 @@ namespace programm {
                 return true;
             if (!Read(register.ModBusAddr, out value))
                 return false;
-            // An edit made while the answer was on its way is kept.
-            if (register.ManualChanged)
-                return true;
-            register.Value = value;
-            register.Updated = true;
             var control = register.VisualObject;
-            if (control != null)
-                control.Invoke(new Action(() => {
-                    if (control is MetroTextBox)
-                        ((MetroTextBox)control).UseCustomForeColor = false;
-                    if (control is MetroComboBox)
-                        ((MetroComboBox)control).UseCustomForeColor = false;
+            Action update = () => {
+                // An edit made while the answer was on its way is kept.
+                if (register.ManualChanged)
+                    return;
+                register.Value = value;
+                register.Updated = true;
+                if (control is MetroTextBox)
+                    ((MetroTextBox)control).UseCustomForeColor = false;
+                if (control is MetroComboBox)
+                    ((MetroComboBox)control).UseCustomForeColor = false;
+                if (control != null)
                     control.Refresh();
-                }));
+            };
+            // Run on the control's thread, where the edits are made.
+            if (control != null)
+                control.Invoke(update);
+            else
+                update();
             return true;
         }
 

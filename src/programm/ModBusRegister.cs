@@ -24,29 +24,22 @@ namespace programm {
         public bool ManualChanged { get; set; }
         public Control VisualObject { get; set; }
 
-        // A new value is shown in VisualObject at once, on the control's own thread.
+        // A new value is shown in VisualObject at once; it is set on the control's own thread.
         public int Value {
             get { return value; }
             set {
                 this.value = value;
-                if (VisualObject != null && VisualObject.InvokeRequired)
-                    VisualObject.Invoke(new Action(Show));
-                else if (VisualObject != null)
-                    Show();
+                var textBox = VisualObject as MetroTextBox;
+                var comboBox = VisualObject as MetroComboBox;
+                var progressBar = VisualObject as MetroProgressBar;
+                // Text that already reads the value is left alone, so typing keeps its caret.
+                if (textBox != null && textBox.Text != value.ToString())
+                    textBox.Text = value.ToString();
+                if (comboBox != null)
+                    comboBox.SelectedIndex = (value >> BitPosition) & 1;
+                if (progressBar != null)
+                    progressBar.Value = Math.Min(value, progressBar.Maximum);
             }
-        }
-
-        private void Show() {
-            var textBox = VisualObject as MetroTextBox;
-            var comboBox = VisualObject as MetroComboBox;
-            var progressBar = VisualObject as MetroProgressBar;
-            // Text that already reads the value is left alone, so typing keeps its caret.
-            if (textBox != null && textBox.Text != value.ToString())
-                textBox.Text = value.ToString();
-            if (comboBox != null)
-                comboBox.SelectedIndex = (value >> BitPosition) & 1;
-            if (progressBar != null)
-                progressBar.Value = Math.Min(value, progressBar.Maximum);
         }
     }
 }

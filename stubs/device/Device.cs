@@ -1,6 +1,6 @@
 // Stand-in for a device on the serial line: it holds 16-bit holding registers in memory and
 // answers Modbus RTU functions 03 (read) and 06 (write) for its own unit address, staying silent
-// for other units. Each write is printed as "register=value"; a "register=value" line on standard
+// for other units. Once it listens it says so, and each write is then printed as "register=value"; a "register=value" line on standard
 // input changes a register, as the device itself would.
 // Usage: device <serial line> <unit address> [register=value ...]
 using System;
@@ -17,6 +17,7 @@ static class Device {
             Set(pair);
         new Thread(() => { string line; while ((line = Console.ReadLine()) != null) Set(line); }) { IsBackground = true }.Start();
         using (var serial = new FileStream(args[0], FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1)) {
+            Console.WriteLine("unit {0} answers on {1}", unit, args[0]);
             // The last eight bytes received: every request this device answers is that long.
             var request = new byte[8];
             int received;

@@ -23,6 +23,7 @@ namespace MetroFramework.Forms {
 
 namespace MetroFramework.Controls {
     using MetroFramework.Forms;
+    using System;
     using System.Drawing;
     using System.Windows.Forms;
 
@@ -58,19 +59,35 @@ namespace MetroFramework.Controls {
 
     // With UseCustomForeColor the text takes the box's own ForeColor, else the theme's text colour.
     public class MetroTextBox : TextBox {
-        public bool UseCustomForeColor { get; set; }
+        private bool useCustomForeColor;
+
+        public bool UseCustomForeColor {
+            get { return useCustomForeColor; }
+            set {
+                useCustomForeColor = value;
+                OnForeColorChanged(EventArgs.Empty);
+            }
+        }
 
         public override Color ForeColor {
-            get { return UseCustomForeColor || Parent == null ? base.ForeColor : Parent.ForeColor; }
+            get { return useCustomForeColor || Parent == null ? base.ForeColor : Parent.ForeColor; }
             set { base.ForeColor = value; }
         }
     }
 
     public class MetroComboBox : ComboBox {
-        public bool UseCustomForeColor { get; set; }
+        private bool useCustomForeColor;
+
+        public bool UseCustomForeColor {
+            get { return useCustomForeColor; }
+            set {
+                useCustomForeColor = value;
+                OnForeColorChanged(EventArgs.Empty);
+            }
+        }
 
         public override Color ForeColor {
-            get { return UseCustomForeColor || Parent == null ? base.ForeColor : Parent.ForeColor; }
+            get { return useCustomForeColor || Parent == null ? base.ForeColor : Parent.ForeColor; }
             set { base.ForeColor = value; }
         }
     }

@@ -277,6 +277,36 @@ public class Form1Tests : IDisposable {
         Assert.Equal(new[] { "3?4" }, list.Items.Cast<ListViewItem>().Select(x => x.Text));
     }
 
+    [Fact]
+    public void NumberListSavesAndLoads() {
+        Open();
+        var list = Get<MetroListView>("mListView");
+        list.Items.Add("12*");
+        list.Items.Add("3?4");
+        string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".txt");
+        Get<SaveFileDialog>("saveFileDialog1").FileName = Get<OpenFileDialog>("openFileDialog1").FileName = path;
+        // Each dialog is answered with its file name once it shows.
+        using (var timer = new System.Windows.Forms.Timer { Interval = 300, Enabled = true }) {
+            timer.Tick += (sender, e) => Application.OpenForms.Cast<Form>().Where(x => x != form).ToList().ForEach(x => x.AcceptButton.PerformClick());
+            Get<MetroButton>("btnSaveToFile").PerformClick();
+            list.Items[0].Remove();
+            Get<MetroButton>("btnLoadFromFile").PerformClick();
+        }
+        Assert.Equal(new[] { "12*", "3?4" }, File.ReadAllLines(path));
+        Assert.Equal(File.ReadAllLines(path), list.Items.Cast<ListViewItem>().Select(x => x.Text));
+    }
+
+    [Fact]
+    public void UnknownTypeCodeIsNotConnected() {
+        Line();
+        Device(1, "0=9 1=42 2=3");
+        Open();
+        Connect();
+        Assert.True(Wait(() => !Get<BackgroundWorker>("BackgroundWorker").IsBusy));
+        Assert.Equal("Нет соединения", Get<MetroLabel>("lbCaption").Text);
+        AssertTabs("tpSettingsPC");
+    }
+
     public void Dispose() {
         if (form != null) {
             if (Get<BackgroundWorker>("BackgroundWorker").IsBusy)

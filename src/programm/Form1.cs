@@ -250,8 +250,8 @@ namespace programm {
             cbStopBits.SelectedItem = connectParam.StopBits.ToString();
             cbUnitIdentifier.Text = Settings.Default.UnitIdentifier.ToString();
 
-            // With needChange false, the register and unit address handlers ignore value changes
-            // until the user types in a field or enters a combo box.
+            // With needChange false, the register handlers ignore value changes until the user
+            // types in a field or enters a combo box.
             needChange = false;
         }
 

@@ -219,14 +219,21 @@ public class Form1Tests : IDisposable {
     [Fact]
     public void ResetDropsTheEdits() {
         Line();
-        Device(1, DO);
-        Connected("DO");
-        var box = Get<MetroTextBox>("metroTextBox11");
-        Assert.True(Wait(() => box.Text == "10"));
+        Device(1, DOPRO);
+        Connected("DOPRO");
+        var box = Get<MetroTextBox>("metroTextBox3");
+        var combo = Get<MetroComboBox>("metroComboBox2");
+        Assert.True(Wait(() => box.Text == "11" && combo.SelectedIndex == 0));
         Type(box, "5");
-        Assert.Equal("105", box.Text);
+        Assert.Equal("115", box.Text);
+        Raise(combo, "OnEnter", EventArgs.Empty);
+        combo.SelectedIndex = 1;
         Get<MetroButton>("btnReset").PerformClick();
-        Assert.True(Wait(() => box.Text == "10" && !box.UseCustomForeColor));
+        Assert.True(Wait(() => box.Text == "11" && combo.SelectedIndex == 0 && !box.UseCustomForeColor && !combo.UseCustomForeColor));
+        // Polling goes on for both, and nothing was written.
+        device.StandardInput.WriteLine("11=12");
+        device.StandardInput.WriteLine("17=7");
+        Assert.True(Wait(() => box.Text == "12" && combo.SelectedIndex == 1));
         Assert.Empty(writes);
     }
 

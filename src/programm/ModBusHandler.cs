@@ -55,6 +55,8 @@ namespace programm {
                 if (register.ManualChanged)
                     return;
                 register.Value = value;
+                // A combo box that shows the new value reports it as an edit; it came from the device.
+                register.ManualChanged = false;
                 register.Updated = true;
                 if (control is MetroTextBox)
                     ((MetroTextBox)control).UseCustomForeColor = false;

@@ -101,7 +101,10 @@ public class Form1Tests : IDisposable {
         Get<MetroButton>("btnConnect").PerformClick();
     }
 
-    void Connected(string name) {
+    // Starts a device of that type at unit 1 and connects to it.
+    void Connected(string name, string registers) {
+        Line();
+        Device(1, registers);
         Open();
         Connect();
         Assert.True(Wait(() => Get<MetroLabel>("lbCaption").Text == string.Format("{0} серийный номер {1:D2}0042 версия ПО 3", name, (int)Enum.Parse(typeof(EnumDeviceType), name))), Get<MetroLabel>("lbCaption").Text);
@@ -161,9 +164,7 @@ public class Form1Tests : IDisposable {
 
     [Fact]
     public void ConnectShowsTheDeviceTypeTabsAndCaption() {
-        Line();
-        Device(1, DOPRO);
-        Connected("DOPRO");
+        Connected("DOPRO", DOPRO);
         AssertTabs("tpSettingsPC", "tpCurrentDataDOPRO", "tpSettingsDeviceDOPRO");
         Assert.Equal(1, Get<MetroTabControl>("metroTabControl1").SelectedIndex);
     }
@@ -186,9 +187,7 @@ public class Form1Tests : IDisposable {
 
     [Fact]
     public void LiveDataFollowsTheDevice() {
-        Line();
-        Device(1, DO);
-        Connected("DO");
+        Connected("DO", DO);
         var box = Get<MetroTextBox>("tbForwardCounterNZ");
         Assert.True(Wait(() => box.Text == "100"));
         Assert.Equal(1, Get<MetroProgressBar>("pbAlarmFlag").Value);
@@ -198,9 +197,7 @@ public class Form1Tests : IDisposable {
 
     [Fact]
     public void SaveWritesJustTheEditedRegisters() {
-        Line();
-        Device(1, DOPRO);
-        Connected("DOPRO");
+        Connected("DOPRO", DOPRO);
         var box = Get<MetroTextBox>("metroTextBox3");
         Assert.True(Wait(() => box.Text == "11"));
         box.Text = "";
@@ -218,9 +215,7 @@ public class Form1Tests : IDisposable {
 
     [Fact]
     public void ResetDropsTheEdits() {
-        Line();
-        Device(1, DOPRO);
-        Connected("DOPRO");
+        Connected("DOPRO", DOPRO);
         var box = Get<MetroTextBox>("metroTextBox3");
         var combo = Get<MetroComboBox>("metroComboBox2");
         Assert.True(Wait(() => box.Text == "11" && combo.SelectedIndex == 0));
@@ -239,9 +234,7 @@ public class Form1Tests : IDisposable {
 
     [Fact]
     public void CounterResetWritesZeroOnSave() {
-        Line();
-        Device(1, DO);
-        Connected("DO");
+        Connected("DO", DO);
         var box = Get<MetroTextBox>("tbForwardCounterZ");
         Assert.True(Wait(() => box.Text == "7"));
         Get<MetroButton>("btnResetCounterF").PerformClick();
@@ -253,9 +246,7 @@ public class Form1Tests : IDisposable {
 
     [Fact]
     public void DisconnectRemovesTheDeviceTabs() {
-        Line();
-        Device(1, DO);
-        Connected("DO");
+        Connected("DO", DO);
         AssertTabs("tpSettingsPC", "tpCurrentDataDO", "tpSettingsDeviceDO");
         Get<MetroButton>("btnConnect").PerformClick();
         Assert.True(Wait(() => !Get<BackgroundWorker>("BackgroundWorker").IsBusy));
@@ -266,9 +257,7 @@ public class Form1Tests : IDisposable {
 
     [Fact]
     public void NumberListAddsAndDeletes() {
-        Line();
-        Device(1, "0=2 1=42 2=3");
-        Connected("SMR");
+        Connected("SMR", "0=2 1=42 2=3");
         AssertTabs("tpSettingsPC", "tpCurrentDataSMR");
         var number = Get<MetroTextBox>("metroTextBox2");
         var list = Get<MetroListView>("mListView");

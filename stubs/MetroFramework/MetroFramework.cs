@@ -120,7 +120,6 @@ namespace MetroFramework.Components {
             control.BackColor = backColor;
             foreach (Control child in control.Controls)
                 Restyle(child, backColor);
-            control.Invalidate();
         }
     }
 }

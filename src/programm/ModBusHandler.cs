@@ -3,6 +3,7 @@ namespace programm {
     using System;
     using System.IO.Ports;
     using System.Linq;
+    using System.Threading;
     using System.Windows.Forms;
 
     // Speaks Modbus RTU to one device over a serial port: function 03 reads and function 06
@@ -10,6 +11,8 @@ namespace programm {
     public class ModBusHandler {
         private SerialPort port;
         private byte devAddr;
+        // The form's thread: a control with no handle yet would run Invoke on the caller's thread.
+        private readonly SynchronizationContext context = SynchronizationContext.Current;
 
         public EnumDeviceType ConnectedDeviceID { get; private set; }
 
@@ -65,11 +68,8 @@ namespace programm {
                 if (control != null)
                     control.Refresh();
             };
-            // Run on the control's thread, where the edits are made.
-            if (control != null)
-                control.Invoke(update);
-            else
-                update();
+            // Run on the thread that made the handler, where the edits are made.
+            context.Send(x => update(), null);
             return true;
         }
 

@@ -31,6 +31,8 @@ public class Form1Tests : IDisposable {
 
     public Form1Tests() {
         SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        // A control touched from the worker thread throws, as it does under a debugger.
+        Control.CheckForIllegalCrossThreadCalls = true;
         // Each test starts from the default settings (Mono's Settings.Reset() keeps the saved ones).
         foreach (SettingsProperty setting in Settings.Properties)
             Settings[setting.Name] = TypeDescriptor.GetConverter(setting.PropertyType).ConvertFromInvariantString((string)setting.DefaultValue);

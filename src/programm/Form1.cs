@@ -275,14 +275,14 @@ namespace programm {
 
         private void BtnConnect_Click(object sender, EventArgs e) {
             #region Обработка кнопки "Подключиться"/"Отключиться"
-            if (connectParam.Port != string.Empty) {
+            // A running session can be stopped even when the port list has lost its port.
+            if (connectParam.Port != string.Empty || BackgroundWorker.IsBusy) {
                 // A busy worker means a session is running. CancelAsync only asks it to stop at
                 // the next loop check, and RunWorkerCompleted does the disconnect.
                 if (BackgroundWorker.IsBusy) {
                     BackgroundWorker.CancelAsync();
                     metroProgressSpinner1.Visible = false;
                     btnConnect.Text = "Подключиться";
-                    deviceInfo = null;
                     needChange = false;
                 } else {
                     // Each connection gets a new handler.
@@ -358,8 +358,8 @@ namespace programm {
                     // The device ID is padded to two digits and the serial to four, so ID 3 with
                     // serial 42 shows as "030042".
                     string DeviceInfoString = string.Format("{0} серийный номер {1:D2}{2:D4} версия ПО {3}", deviceInfo.GetNameDevice(), (int)modBusHandler.ConnectedDeviceID, deviceInfo.GetModBusRegisterByName("serial").Value, deviceInfo.GetModBusRegisterByName("softWare_version").Value);
-                    lbCaption.ForeColor = Color.DeepSkyBlue;
                     lbCaption.Invoke(new Action(() => {
+                        lbCaption.ForeColor = Color.DeepSkyBlue;
                         lbCaption.Text = DeviceInfoString;
                     }));
                 }
@@ -374,6 +374,8 @@ namespace programm {
             // Runs on the UI thread for every end of a session: cancel, failed connect, or failed
             // read or write.
             modBusHandler.Disconnect();
+            // The worker has stopped, so it no longer reads deviceInfo.
+            deviceInfo = null;
             lbCaption.ForeColor = Color.Red;
             lbCaption.Text = "Нет соединения";
             SetInterface(EnumDeviceType.None);
@@ -473,9 +475,9 @@ namespace programm {
             if (deviceInfo != null && needChange) {
                 var register = sender as MetroTextBox;
                 // An empty box keeps the last value, so clearing a field before typing does not
-                // write zero.
-                if (register.Text != string.Empty)
-                    deviceInfo.GetModBusRegisterByName(register.Tag.ToString()).Value = int.Parse(register.Text);
+                // write zero; so does a number too long for an int.
+                if (register.Text != string.Empty && int.TryParse(register.Text, out int value))
+                    deviceInfo.GetModBusRegisterByName(register.Tag.ToString()).Value = value;
             }
         }
 

@@ -312,7 +312,8 @@ public class Form1Tests : IDisposable {
             Wait(() => !Get<BackgroundWorker>("BackgroundWorker").IsBusy);
             form.Close();
         }
-        foreach (var process in processes) {
+        // socat ends by itself once the program closes the port.
+        foreach (var process in processes.Where(x => !x.HasExited)) {
             process.Kill();
             process.WaitForExit();
         }

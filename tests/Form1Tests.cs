@@ -312,9 +312,13 @@ public class Form1Tests : IDisposable {
             Wait(() => !Get<BackgroundWorker>("BackgroundWorker").IsBusy);
             form.Close();
         }
-        // socat ends by itself once the program closes the port.
-        foreach (var process in processes.Where(x => !x.HasExited)) {
-            process.Kill();
+        foreach (var process in processes) {
+            // socat may end by itself once the port closes, and the device once socat has gone.
+            try {
+                process.Kill();
+            }
+            catch (Exception) {
+            }
             process.WaitForExit();
         }
         // socat leaves its links behind when it is killed.

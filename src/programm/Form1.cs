@@ -319,8 +319,7 @@ namespace programm {
                     case EnumTask.Update:
                         // The loop walks a fresh copy of the register list, so changes to the
                         // device's own list during the pass cannot break the enumeration.
-                        List<ModBusRegister> registerList = deviceInfo.GetListModBusRegisters().ToArray().ToList();
-                        foreach (var register in registerList) {
+                        foreach (var register in deviceInfo.GetListModBusRegisters().ToList()) {
                             if (!modBusHandler.UpdateRegister(register)) {
                                 // A failed read leaves DoWork, which raises RunWorkerCompleted;
                                 // that handler disconnects and puts the form back into the
@@ -330,8 +329,7 @@ namespace programm {
                         }
                         break;
                     case EnumTask.Reset:
-                        List<ModBusRegister> registerList1 = deviceInfo.GetListModBusRegisters().ToArray().ToList();
-                        foreach (var register in registerList1) {
+                        foreach (var register in deviceInfo.GetListModBusRegisters().ToList()) {
                             // Every register gets AllowedUpdate back, then polling resumes on the
                             // next pass.
                             register.AllowedUpdate = true;
@@ -339,8 +337,7 @@ namespace programm {
                         Task = EnumTask.Update;
                         break;
                     case EnumTask.Save:
-                        List<ModBusRegister> registerList2 = deviceInfo.GetListModBusRegisters().ToArray().ToList();
-                        foreach (var register in registerList2) {
+                        foreach (var register in deviceInfo.GetListModBusRegisters().ToList()) {
                             // One pass writes every register; the first failed write ends the
                             // session like a failed read.
                             if (!modBusHandler.WriteRegister(register)) {
@@ -365,7 +362,7 @@ namespace programm {
                 }
                 // A short pause between passes; cancellation is checked only at the top of the
                 // loop.
-                System.Threading.Thread.Sleep(10);
+                Thread.Sleep(10);
             }
             #endregion
         }
@@ -412,7 +409,7 @@ namespace programm {
             char keyChar = e.KeyChar;
 
             // Besides digits and backspace, this box also accepts '*' and '?'.
-            if (char.IsDigit(keyChar) || keyChar == 8 /* backspace */ || keyChar == '*' || keyChar == '?')
+            if (char.IsDigit(keyChar) || keyChar == (char)Keys.Back || keyChar == '*' || keyChar == '?')
                 return;
 
             e.Handled = true;
@@ -427,7 +424,7 @@ namespace programm {
             char keyChar = e.KeyChar;
 
             // No minus sign or separator gets through, so only non-negative integers can be typed.
-            if (!char.IsDigit(keyChar) && keyChar != 8)
+            if (!char.IsDigit(keyChar) && keyChar != (char)Keys.Back)
                 e.Handled = true;
             else {
                 if (deviceInfo != null) {
@@ -492,7 +489,7 @@ namespace programm {
         private void cbUnitIdentifier_KeyPress(object sender, KeyPressEventArgs e) {
             char keyChar = e.KeyChar;
 
-            if (!char.IsDigit(keyChar) && keyChar != 8)
+            if (!char.IsDigit(keyChar) && keyChar != (char)Keys.Back)
                 e.Handled = true;
         }
 

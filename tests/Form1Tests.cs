@@ -134,14 +134,14 @@ public class Form1Tests : IDisposable {
         Get<MetroComboBox>("cbParity").SelectedItem = "Odd";
         Get<MetroComboBox>("cbStopBits").SelectedItem = "One";
         Get<MetroComboBox>("cbStyleSelect").SelectedItem = "Light";
-        var unit = Get<MetroTextBox>("cbUnitIdentifier");
+        var unit = Get<MetroTextBox>("tbUnitIdentifier");
         unit.Text = "";
         Type(unit, "17");
         Raise(unit, "OnLeave", EventArgs.Empty);
         form.Close();
         Settings.Reload();
         Open();
-        Assert.Equal(new[] { "38400", "Odd", "One", "Light", "17" }, new[] { "cbBaudrate", "cbParity", "cbStopBits", "cbStyleSelect", "cbUnitIdentifier" }.Select(x => Get<Control>(x).Text));
+        Assert.Equal(new[] { "38400", "Odd", "One", "Light", "17" }, new[] { "cbBaudrate", "cbParity", "cbStopBits", "cbStyleSelect", "tbUnitIdentifier" }.Select(x => Get<Control>(x).Text));
     }
 
     [Fact]
@@ -176,11 +176,11 @@ public class Form1Tests : IDisposable {
         Line();
         Device(5, DO);
         Open();
-        var unit = Get<MetroTextBox>("cbUnitIdentifier");
+        var unit = Get<MetroTextBox>("tbUnitIdentifier");
         unit.Text = "";
         Type(unit, "6");
         Connect();
-        Assert.True(Wait(() => !Get<BackgroundWorker>("BackgroundWorker").IsBusy));
+        Assert.True(Wait(() => !Get<BackgroundWorker>("bwDeviceFinder").IsBusy));
         Assert.Equal("Нет соединения", Get<MetroLabel>("lbCaption").Text);
         unit.Text = "5";
         Connect();
@@ -251,7 +251,7 @@ public class Form1Tests : IDisposable {
         Connected("DO", DO);
         AssertTabs("tpSettingsPC", "tpCurrentDataDO", "tpSettingsDeviceDO");
         Get<MetroButton>("btnConnect").PerformClick();
-        Assert.True(Wait(() => !Get<BackgroundWorker>("BackgroundWorker").IsBusy));
+        Assert.True(Wait(() => !Get<BackgroundWorker>("bwDeviceFinder").IsBusy));
         AssertTabs("tpSettingsPC");
         Assert.Equal("Нет соединения", Get<MetroLabel>("lbCaption").Text);
         Assert.Equal("Подключиться", Get<MetroButton>("btnConnect").Text);
@@ -261,7 +261,7 @@ public class Form1Tests : IDisposable {
     public void NumberListAddsAndDeletes() {
         Connected("SMR", "0=2 1=42 2=3");
         AssertTabs("tpSettingsPC", "tpCurrentDataSMR");
-        var number = Get<MetroTextBox>("metroTextBox2");
+        var number = Get<MetroTextBox>("tbNumber");
         var list = Get<MetroListView>("mListView");
         var add = Get<MetroButton>("btnAddToList");
         add.PerformClick();
@@ -300,16 +300,16 @@ public class Form1Tests : IDisposable {
         Device(1, "0=9 1=42 2=3");
         Open();
         Connect();
-        Assert.True(Wait(() => !Get<BackgroundWorker>("BackgroundWorker").IsBusy));
+        Assert.True(Wait(() => !Get<BackgroundWorker>("bwDeviceFinder").IsBusy));
         Assert.Equal("Нет соединения", Get<MetroLabel>("lbCaption").Text);
         AssertTabs("tpSettingsPC");
     }
 
     public void Dispose() {
         if (form != null) {
-            if (Get<BackgroundWorker>("BackgroundWorker").IsBusy)
+            if (Get<BackgroundWorker>("bwDeviceFinder").IsBusy)
                 Get<MetroButton>("btnConnect").PerformClick();
-            Wait(() => !Get<BackgroundWorker>("BackgroundWorker").IsBusy);
+            Wait(() => !Get<BackgroundWorker>("bwDeviceFinder").IsBusy);
             form.Close();
         }
         foreach (var process in processes) {

@@ -13,10 +13,10 @@ namespace programm {
             components = new Container();
             metroStyleManager1 = new MetroStyleManager();
             visualUpdateTimer = new System.Windows.Forms.Timer(components) { Interval = 1000, Enabled = true };
-            visualUpdateTimer.Tick += timer1_Tick;
-            BackgroundWorker = new BackgroundWorker { WorkerSupportsCancellation = true };
-            BackgroundWorker.DoWork += RunUpdateThread;
-            BackgroundWorker.RunWorkerCompleted += bwDeviceFinder_RunWorkerCompleted;
+            visualUpdateTimer.Tick += visualUpdateTimer_Tick;
+            bwDeviceFinder = new BackgroundWorker { WorkerSupportsCancellation = true };
+            bwDeviceFinder.DoWork += RunUpdateThread;
+            bwDeviceFinder.RunWorkerCompleted += bwDeviceFinder_RunWorkerCompleted;
             saveFileDialog1 = new SaveFileDialog { Filter = "Текстовые файлы|*.txt|Все файлы|*.*" };
             openFileDialog1 = new OpenFileDialog { Filter = saveFileDialog1.Filter };
 
@@ -28,16 +28,16 @@ namespace programm {
                 btnSave = Button("Записать", btnSave_Click), btnReset = Button("Отменить", btnReset_Click));
             btnSave.Visible = btnReset.Visible = false;
 
-            cbUnitIdentifier = new MetroTextBox { Dock = DockStyle.Fill };
-            cbUnitIdentifier.KeyPress += cbUnitIdentifier_KeyPress;
-            cbUnitIdentifier.TextChanged += cbUnitIdentifier_TextChanged;
-            cbUnitIdentifier.Leave += cbUnitIdentifier_Leave;
+            tbUnitIdentifier = new MetroTextBox { Dock = DockStyle.Fill };
+            tbUnitIdentifier.KeyPress += tbUnitIdentifier_KeyPress;
+            tbUnitIdentifier.TextChanged += tbUnitIdentifier_TextChanged;
+            tbUnitIdentifier.Leave += tbUnitIdentifier_Leave;
             tableLayoutPanel7 = Grid(2,
                 metroLabel13 = Label("COM порт"), cbPort = Combo(cbPort_SelectedIndexChanged),
                 metroLabel15 = Label("Скорость, бит/с"), cbBaudrate = Combo(cbBaudrate_SelectedIndexChanged, "1200", "2400", "4800", "9600", "19200", "38400", "57600", "115200"),
                 metroLabel16 = Label("Чётность"), cbParity = Combo(cbParity_SelectedIndexChanged, Enum.GetNames(typeof(Parity))),
                 metroLabel18 = Label("Стоповые биты"), cbStopBits = Combo(cbStopBits_SelectedIndexChanged, "One", "Two"),
-                metroLabel19 = Label("Адрес устройства"), cbUnitIdentifier,
+                metroLabel19 = Label("Адрес устройства"), tbUnitIdentifier,
                 metroLabel20 = Label("Тема"), cbStyleSelect = Combo(cbStyleSelect_SelectedIndexChanged, Enum.GetNames(typeof(MetroThemeStyle))));
             tpSettingsPC = Page("Настройки подключения", null, tableLayoutPanel7);
 
@@ -62,12 +62,12 @@ namespace programm {
                 metroLabel17 = Label("Сетевой адрес"), metroTextBox10 = Box("net_addr", true));
             tpSettingsDeviceDO = Page("Настройки устройства", "DO", tlpDeviceSettings);
 
-            metroTextBox2 = new MetroTextBox { Dock = DockStyle.Fill };
-            metroTextBox2.KeyPress += MetroTextBox2_KeyPress;
+            tbNumber = new MetroTextBox { Dock = DockStyle.Fill };
+            tbNumber.KeyPress += tbNumber_KeyPress;
             mListView = new MetroListView { View = View.Details, Dock = DockStyle.Fill, Height = 200 };
             mListView.Columns.Add(columnHeader1 = new ColumnHeader { Text = "Номер", Width = 200 });
             tableLayoutPanel3 = Grid(3,
-                metroLabel1 = Label("Номер"), metroTextBox2, btnAddToList = Button("Добавить", btnAddToList_Click),
+                metroLabel1 = Label("Номер"), tbNumber, btnAddToList = Button("Добавить", btnAddToList_Click),
                 metroLabel21 = Label("Список номеров"), mListView, btnDeleteFromList = Button("Удалить", btnDeleteFromList_Click),
                 metroLabel22 = Label("Файл списка"), btnSaveToFile = Button("Сохранить в файл", btnSaveToFile_Click), btnLoadFromFile = Button("Загрузить из файла", btnLoadFromFile_Click),
                 metroCheckBox1 = new MetroCheckBox { Text = "Использовать список", AutoSize = true });
@@ -76,9 +76,9 @@ namespace programm {
             tableLayoutPanel8 = Grid(2,
                 metroLabel33 = Label("Счётчик импульсов по часовой (необнуляемый)"), metroTextBox14 = Box("counter_imp_ckw"),
                 metroLabel34 = Label("Счётчик импульсов против часовой (необнуляемый)"), metroTextBox15 = Box("counter_imp_ccwk"),
-                tableLayoutPanel9 = Grid(2, metroLabel35 = Label("Счётчик импульсов по часовой"), metroButton1 = Button("Сбросить", MetroButton1_Click)),
+                tableLayoutPanel9 = Grid(2, metroLabel35 = Label("Счётчик импульсов по часовой"), btnResetCounterCkw = Button("Сбросить", btnResetCounterCkw_Click)),
                 metroTextBox16 = Box("summ_counter_imp_ckw"),
-                tableLayoutPanel10 = Grid(2, metroLabel36 = Label("Счётчик импульсов против часовой"), metroButton2 = Button("Сбросить", MetroButton2_Click)),
+                tableLayoutPanel10 = Grid(2, metroLabel36 = Label("Счётчик импульсов против часовой"), btnResetCounterCcwk = Button("Сбросить", btnResetCounterCcwk_Click)),
                 metroTextBox17 = Box("summ_counter_imp_ccwk"),
                 metroLabel37 = Label("Текущее время"), metroTextBox18 = Box("current_time"),
                 metroLabel38 = Label("Время наработки"), metroTextBox19 = Box("on_counter"),

@@ -70,20 +70,20 @@ namespace programm {
         private MetroComboBox cbParity;
         private MetroComboBox cbStopBits;
         private MetroComboBox cbStyleSelect;
-        private MetroTextBox cbUnitIdentifier;
+        private MetroTextBox tbUnitIdentifier;
         private MetroLabel metroLabel19;
         private MetroLabel metroLabel20;
         private System.Windows.Forms.Timer visualUpdateTimer;
         private MetroLabel metroLabel17;
         private MetroTextBox metroTextBox10;
-        private System.ComponentModel.BackgroundWorker BackgroundWorker;
+        private BackgroundWorker bwDeviceFinder;
         private MetroPanel metroPanel1;
         private MetroLabel lbCaption;
         private MetroButton btnSave;
         public MetroTabPage tpCurrentDataSMR;
         private TableLayoutPanel tableLayoutPanel3;
         private MetroLabel metroLabel1;
-        private MetroTextBox metroTextBox2;
+        private MetroTextBox tbNumber;
         private MetroButton btnAddToList;
         private MetroButton btnDeleteFromList;
         private MetroCheckBox metroCheckBox1;
@@ -126,9 +126,9 @@ namespace programm {
         private MetroLabel metroLabel36;
         private MetroLabel metroLabel37;
         private TableLayoutPanel tableLayoutPanel9;
-        private MetroButton metroButton1;
+        private MetroButton btnResetCounterCkw;
         private TableLayoutPanel tableLayoutPanel10;
-        private MetroButton metroButton2;
+        private MetroButton btnResetCounterCcwk;
         private MetroTextBox metroTextBox14;
         private MetroTextBox metroTextBox15;
         private MetroTextBox metroTextBox16;
@@ -163,7 +163,7 @@ namespace programm {
 
         private void Form1_FormClosed(object sender, FormClosedEventArgs e) {
             // CancelAsync only requests a stop; the port is disconnected here directly.
-            BackgroundWorker.CancelAsync();
+            bwDeviceFinder.CancelAsync();
             if (modBusHandler != null)
                 modBusHandler.Disconnect();
 
@@ -248,14 +248,14 @@ namespace programm {
             cbBaudrate.SelectedItem = connectParam.Baudrate.ToString();
             cbParity.SelectedItem = connectParam.Parity.ToString();
             cbStopBits.SelectedItem = connectParam.StopBits.ToString();
-            cbUnitIdentifier.Text = Settings.Default.UnitIdentifier.ToString();
+            tbUnitIdentifier.Text = Settings.Default.UnitIdentifier.ToString();
 
             // With needChange false, the register handlers ignore value changes until the user
             // types in a field or enters a combo box.
             needChange = false;
         }
 
-        private void timer1_Tick(object sender, EventArgs e) {
+        private void visualUpdateTimer_Tick(object sender, EventArgs e) {
             #region Обновление списка COM портов
             string[] ports = SerialPort.GetPortNames();
             if (cbPort.DataSource != null) {
@@ -276,11 +276,11 @@ namespace programm {
         private void BtnConnect_Click(object sender, EventArgs e) {
             #region Обработка кнопки "Подключиться"/"Отключиться"
             // A running session can be stopped even when the port list has lost its port.
-            if (connectParam.Port != string.Empty || BackgroundWorker.IsBusy) {
+            if (connectParam.Port != string.Empty || bwDeviceFinder.IsBusy) {
                 // A busy worker means a session is running. CancelAsync only asks it to stop at
                 // the next loop check, and RunWorkerCompleted does the disconnect.
-                if (BackgroundWorker.IsBusy) {
-                    BackgroundWorker.CancelAsync();
+                if (bwDeviceFinder.IsBusy) {
+                    bwDeviceFinder.CancelAsync();
                     metroProgressSpinner1.Visible = false;
                     btnConnect.Text = "Подключиться";
                     needChange = false;
@@ -290,7 +290,7 @@ namespace programm {
                     metroProgressSpinner1.Visible = true;
                     btnConnect.Text = "Отключиться";
                     Task = EnumTask.Update;
-                    BackgroundWorker.RunWorkerAsync();
+                    bwDeviceFinder.RunWorkerAsync();
 
                 }
             } else {
@@ -314,7 +314,7 @@ namespace programm {
             #region Цикл обмена регистрами
             // Task is set by the buttons on the UI thread and read here. Save and Reset run once
             // and then fall back to Update.
-            while (!BackgroundWorker.CancellationPending) {
+            while (!bwDeviceFinder.CancellationPending) {
                 switch (Task) {
                     case EnumTask.Update:
                         // The loop walks a fresh copy of the register list, so changes to the
@@ -401,11 +401,11 @@ namespace programm {
         }
 
         private void btnAddToList_Click(object sender, EventArgs e) {
-            if (metroTextBox2.Text != string.Empty)
-                mListView.Items.Add(metroTextBox2.Text);
+            if (tbNumber.Text != string.Empty)
+                mListView.Items.Add(tbNumber.Text);
         }
 
-        private void MetroTextBox2_KeyPress(object sender, KeyPressEventArgs e) {
+        private void tbNumber_KeyPress(object sender, KeyPressEventArgs e) {
             char keyChar = e.KeyChar;
 
             // Besides digits and backspace, this box also accepts '*' and '?'.
@@ -460,7 +460,7 @@ namespace programm {
             connectParam.StopBits = (StopBits)Enum.Parse(typeof(StopBits), cbStopBits.Text, true);
         }
 
-        private void cbUnitIdentifier_Leave(object sender, EventArgs e) {
+        private void tbUnitIdentifier_Leave(object sender, EventArgs e) {
             Settings.Default.UnitIdentifier = connectParam.DevAddr;
         }
 
@@ -486,23 +486,23 @@ namespace programm {
             ResetRegisterValue(deviceInfo.GetModBusRegisterByName("summ_counter_imp_b"));
         }
 
-        private void cbUnitIdentifier_KeyPress(object sender, KeyPressEventArgs e) {
+        private void tbUnitIdentifier_KeyPress(object sender, KeyPressEventArgs e) {
             char keyChar = e.KeyChar;
 
             if (!char.IsDigit(keyChar) && keyChar != (char)Keys.Back)
                 e.Handled = true;
         }
 
-        private void cbUnitIdentifier_TextChanged(object sender, EventArgs e) {
-            if (cbUnitIdentifier.Text != string.Empty) {
+        private void tbUnitIdentifier_TextChanged(object sender, EventArgs e) {
+            if (tbUnitIdentifier.Text != string.Empty) {
                 // Modbus serial addresses run from 0 (broadcast) to 247. Setting the text to "0"
                 // fires this handler again and stores 0 as the address.
-                if (int.Parse(cbUnitIdentifier.Text) > 247) {
+                if (int.Parse(tbUnitIdentifier.Text) > 247) {
                     MessageBox.Show("Допустимое значение от 0 до 247", "Неверное значение");
-                    cbUnitIdentifier.Text = "0";
+                    tbUnitIdentifier.Text = "0";
                 }
                 else
-                    connectParam.DevAddr = Convert.ToByte(cbUnitIdentifier.Text);
+                    connectParam.DevAddr = Convert.ToByte(tbUnitIdentifier.Text);
             }
         }
 
@@ -520,11 +520,11 @@ namespace programm {
             btnSave.Visible = true;
         }
 
-        private void MetroButton1_Click(object sender, EventArgs e) {
+        private void btnResetCounterCkw_Click(object sender, EventArgs e) {
             ResetRegisterValue(deviceInfo.GetModBusRegisterByName("summ_counter_imp_ckw"));
         }
 
-        private void MetroButton2_Click(object sender, EventArgs e) {
+        private void btnResetCounterCcwk_Click(object sender, EventArgs e) {
             ResetRegisterValue(deviceInfo.GetModBusRegisterByName("summ_counter_imp_ccwk"));
         }
 

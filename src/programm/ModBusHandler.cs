@@ -4,7 +4,6 @@ namespace programm {
     using System.IO.Ports;
     using System.Linq;
     using System.Threading;
-    using System.Windows.Forms;
 
     // Speaks Modbus RTU to one device over a serial port: function 03 reads and function 06
     // writes one holding register.

@@ -473,7 +473,7 @@ namespace programm {
                 var register = sender as MetroTextBox;
                 // An empty box keeps the last value, so clearing a field before typing does not
                 // write zero; so does a number too long for an int.
-                if (register.Text != string.Empty && int.TryParse(register.Text, out int value))
+                if (int.TryParse(register.Text, out int value))
                     deviceInfo.GetModBusRegisterByName(register.Tag.ToString()).Value = value;
             }
         }
